@@ -83,4 +83,51 @@ namespace KaineSuit
             }
         }
     }
+
+    /// <summary>
+    /// Decides which suit a masked enemy shows: the suit the game set explicitly, until the
+    /// mimicked player changes suit or another player is mimicked, because the copy then follows
+    /// that player.
+    /// </summary>
+    internal sealed class MaskedSuitSelection
+    {
+        private bool explicitSet;
+        private int explicitSuit, recordedPlayer, observedSuit;
+
+        /// <summary>
+        /// Records an explicit suit with the mimicked player (0 = not known yet) and that player's
+        /// suit at this moment, so a later change by the player can be told apart. Replaces any
+        /// earlier one.
+        /// </summary>
+        internal void SetSuit(int suit, int player, int observed)
+        {
+            explicitSet = true;
+            explicitSuit = suit;
+            recordedPlayer = player;
+            observedSuit = observed;
+        }
+
+        /// <summary>
+        /// Answers the suit in force for the current mimicked player and its current suit, or a
+        /// negative number when none is known, so the caller leaves the visual as it is.
+        /// </summary>
+        internal int Resolve(int player, int suit)
+        {
+            // Without an explicit suit the enemy shows whatever the mimicked player wears.
+            if (!explicitSet) return player != 0 ? suit : -1;
+            // A player learned after the explicit suit becomes its owner, with its suit now as
+            // the baseline.
+            if (recordedPlayer == 0 && player != 0)
+            {
+                recordedPlayer = player;
+                observedSuit = suit;
+                return explicitSuit;
+            }
+            // A suit other than the baseline means the player changed suit after the game set it.
+            if (player == 0 || player == recordedPlayer)
+                return player != 0 && suit != observedSuit ? suit : explicitSuit;
+            // Another player is mimicked now, so its suit wins.
+            return suit;
+        }
+    }
 }

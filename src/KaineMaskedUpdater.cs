@@ -166,5 +166,107 @@ namespace KaineSuit
         {
             if (renderProbe != null) renderProbe.Report();
         }
+
+        /// <summary>
+        /// Source-to-target bone bindings, applied parents first so each target keeps the world
+        /// rotation it was given after its parent has moved.
+        /// </summary>
+        private sealed class MaskedPoseLinks
+        {
+            private List<(Transform Source, Transform Target, Quaternion Offset)> links =
+                new List<(Transform Source, Transform Target, Quaternion Offset)>();
+
+            internal int Count
+            {
+                get { return links.Count; }
+            }
+
+            /// <summary>
+            /// Keys each source bone by its normalized name. The animator's hierarchy comes first
+            /// and the skin's bones only fill names it lacks, so the first bone found wins.
+            /// </summary>
+            internal static Dictionary<string, Transform> SourceBones(Animator animator, Transform[] bones)
+            {
+                var result = new Dictionary<string, Transform>();
+                if (animator)
+                    foreach (Transform bone in animator.GetComponentsInChildren<Transform>(true))
+                        result.TryAdd(Normalize(bone.name), bone);
+                if (bones != null)
+                    foreach (Transform bone in bones)
+                        if (bone) result.TryAdd(Normalize(bone.name), bone);
+                return result;
+            }
+
+            internal void Add(Transform source, Transform target, Quaternion offset)
+            {
+                links.Add((source, target, offset));
+            }
+
+            /// <summary>
+            /// Orders the links parents before children by target depth, so Apply never moves a
+            /// bone that an earlier link has already set.
+            /// </summary>
+            internal void Sort()
+            {
+                // OrderBy is stable, so links at the same depth keep the order they were added in.
+                links = new List<(Transform Source, Transform Target, Quaternion Offset)>(
+                    System.Linq.Enumerable.OrderBy(links, link => Depth(link.Target)));
+            }
+
+            /// <summary>
+            /// Sets each target's world rotation to its source's times the offset, in sorted
+            /// order, so the model takes the source pose.
+            /// </summary>
+            internal void Apply()
+            {
+                foreach (var link in links)
+                {
+                    // A destroyed bone on either side leaves that link out.
+                    if (!link.Source || !link.Target) continue;
+                    link.Target.rotation = link.Source.rotation * link.Offset;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Logs once, after a camera has rendered, how far the drawn bone is from the source pose
+        /// and how many skins draw, to show whether the rendered model really follows the enemy.
+        /// </summary>
+        private sealed class MaskedPoseProbe
+        {
+            private readonly string label;
+            private readonly Transform source, target;
+            private readonly Quaternion offset;
+            private readonly SkinnedMeshRenderer[] skins;
+            private bool reported;
+
+            internal MaskedPoseProbe(string label, Transform source, Transform target,
+                Quaternion offset, SkinnedMeshRenderer[] skins)
+            {
+                this.label = label;
+                this.source = source;
+                this.target = target;
+                this.offset = offset;
+                this.skins = skins;
+            }
+
+            /// <summary>
+            /// Writes the probe line the first time it runs with both bones alive; later calls do
+            /// nothing, so it does not flood the log every frame.
+            /// </summary>
+            internal void Report()
+            {
+                if (reported || !source || !target) return;
+                reported = true;
+                int drawn = 0;
+                // Only a skin that is live, enabled, not forced off and active in the scene draws.
+                foreach (SkinnedMeshRenderer skin in skins)
+                    if (skin && skin.enabled && !skin.forceRenderingOff && skin.gameObject.activeInHierarchy)
+                        ++drawn;
+                Debug.LogWarning(label + "_RENDER_PROBE: poseDelta="
+                    + Quaternion.Angle(target.rotation, source.rotation * offset)
+                    + " drawnSkins=" + drawn + "/" + skins.Length);
+            }
+        }
     }
 }

@@ -704,6 +704,114 @@ internal sealed class FingerCurl
     }
 }
 
+/// <summary>
+/// Copies one game finger's bend onto the suit's finger as a hinge about FingerCurl's axis, so the
+/// suit's fingers follow the player's grip instead of keeping their own pose.
+/// </summary>
+internal sealed class PlayerFingerPose
+{
+    private readonly Transform sourceBase, sourceJoint, proximal, middle, tip;
+    private readonly Quaternion middleRest, tipRest, sourceRest, sourceToTarget;
+    private readonly Vector3 localAxis;
+
+    private PlayerFingerPose(Transform sourceBase, Transform sourceJoint, Transform proximal,
+        Transform middle, Transform tip, Vector3 palmNormal)
+    {
+        this.sourceBase = sourceBase;
+        this.sourceJoint = sourceJoint;
+        this.proximal = proximal;
+        this.middle = middle;
+        this.tip = tip;
+
+        // With any bone missing the pose stays idle, so nothing needs capturing.
+        if (!sourceBase || !sourceJoint || !proximal || !middle || !tip)
+        {
+            return;
+        }
+
+        middleRest = middle.localRotation;
+        tipRest = tip.localRotation;
+        // The game joint relative to its base at rest; Update divides it out so rest reads as zero.
+        sourceRest = Quaternion.Inverse(sourceBase.rotation) * sourceJoint.rotation;
+        // Ties the game finger base's frame to the suit proximal's, fixed from construction.
+        sourceToTarget = Quaternion.Inverse(proximal.rotation) * sourceBase.rotation;
+        // FingerCurl's hinge axis; a zero palm normal leaves it zero.
+        Vector3 axis = Vector3.Cross(tip.position - middle.position, palmNormal);
+        localAxis = proximal.InverseTransformDirection(axis.normalized);
+    }
+
+    /// <summary>
+    /// Poses for the index, middle, ring and little fingers of both hands (left first), each from
+    /// the game's finger2 to finger5 bones, with FingerCurl's palm normal. Missing bones give idle
+    /// poses instead of throwing.
+    /// </summary>
+    internal static PlayerFingerPose[] Create(Animator model, Func<string, Transform> gameBone)
+    {
+        List<PlayerFingerPose> poses = new();
+
+        // A missing model has no bones, so its poses stay idle.
+        Transform Bone(string name) => model
+            ? model.GetBoneTransform((HumanBodyBones)Enum.Parse(typeof(HumanBodyBones), name))
+            : null;
+
+        foreach (string side in new[] { "Left", "Right" })
+        {
+            Transform hand = Bone(side + "Hand");
+            Transform indexMeta = Bone(side + "IndexProximal");
+            Transform littleMeta = Bone(side + "LittleProximal");
+
+            Vector3 normal = hand && indexMeta && littleMeta
+                ? Vector3.Cross(indexMeta.position - hand.position,
+                    littleMeta.position - hand.position).normalized
+                * (side == "Left" ? -1f : 1f)
+                : Vector3.zero;
+
+            string[] names = { "Index", "Middle", "Ring", "Little" };
+
+            for (int i = 0; i < names.Length; i++)
+            {
+                // finger2 is the index and finger5 the little finger; finger1 is the thumb.
+                string game = "finger" + (i + 2) + (side == "Left" ? ".L" : ".R");
+                poses.Add(new(gameBone(game), gameBone(game + ".001"),
+                    Bone(side + names[i] + "Proximal"), Bone(side + names[i] + "Intermediate"),
+                    Bone(side + names[i] + "Distal"), normal));
+            }
+        }
+
+        return poses.ToArray();
+    }
+
+    /// <summary>
+    /// Bends the suit finger by the game finger's hinge angle from their rest poses, 60 percent on
+    /// the middle bone and the full angle on the tip, as FingerCurl does.
+    /// </summary>
+    internal void Update()
+    {
+        if (!sourceBase || !sourceJoint || !proximal || !middle || !tip)
+        {
+            return;
+        }
+
+        Quaternion delta = Quaternion.Inverse(sourceBase.rotation) * sourceJoint.rotation
+            * Quaternion.Inverse(sourceRest);
+        // Conjugating by sourceToTarget moves the bend into the suit proximal's frame, where
+        // localAxis is defined.
+        delta = sourceToTarget * delta * Quaternion.Inverse(sourceToTarget);
+        // A zero axis projects nothing, so the angle is 0 and the finger rests.
+        float angle = FingerCurl.Hinge(delta, localAxis);
+
+        // Each frame restarts from the rest pose, so the hinge never accumulates across frames.
+        middle.localRotation = middleRest;
+        tip.localRotation = tipRest;
+        Quaternion tipWorldRest = tip.rotation;
+
+        Vector3 axis = proximal.TransformDirection(localAxis);
+        middle.rotation = Quaternion.AngleAxis(angle * 0.6f, axis) * middle.rotation;
+        // tipWorldRest was read before the middle turned, so the tip's total world turn is angle.
+        tip.rotation = Quaternion.AngleAxis(angle, axis) * tipWorldRest;
+    }
+}
+
 internal static class MaskedSkinning
 {
     internal static void Initialize(Animator animator)
