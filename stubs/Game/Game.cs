@@ -239,10 +239,13 @@ public class MaskedPlayerEnemy : EnemyAI
     public SkinnedMeshRenderer rendererLOD2;
     public Transform animationContainer;
     public PlayerControllerB mimickingPlayer;
+    // The game's own state, which the plug-in reads by reflection.
+#pragma warning disable CS0169
     private bool running;
     private bool crouching;
     private bool handsOut;
     private bool inKillAnimation;
+#pragma warning restore CS0169
 
     /// <summary>Dresses the enemy in a suit's material.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
