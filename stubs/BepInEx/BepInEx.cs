@@ -66,7 +66,5 @@ namespace BepInEx.Logging
         public ManualLogSource(string source) { this.source = source; }
 
         public void LogInfo(object data) => Console.WriteLine("[Info   :" + source + "] " + data);
-        public void LogWarning(object data) => Console.WriteLine("[Warning:" + source + "] " + data);
-        public void LogError(object data) => Console.WriteLine("[Error  :" + source + "] " + data);
     }
 }

@@ -131,8 +131,6 @@ namespace ModelReplacement
             if (!replacementModel) return;
             avatar.Update();
             if (viewModelAvatar != null && replacementViewModel) viewModelAvatar.Update();
-            if (replacementModelShadow)
-                replacementModelShadow.transform.SetPositionAndRotation(replacementModel.transform.position, replacementModel.transform.rotation);
             if (controller.isPlayerDead && controller.deadBody && !replacementDeadBody)
             {
                 replacementDeadBody = Instantiate(replacementModel);

@@ -137,11 +137,8 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Texture GetTexture(string property) => Get<Texture>(property);
         public void SetTexture(string property, Texture value) => values[property] = value;
-        public Color GetColor(string property) => Get<Color>(property);
         public void SetColor(string property, Color value) => values[property] = value;
-        public float GetFloat(string property) => Get<float>(property);
         public void SetFloat(string property, float value) => values[property] = value;
-        public Vector4 GetVector(string property) => Get<Vector4>(property);
         public void SetVector(string property, Vector4 value) => values[property] = value;
         public void SetTextureScale(string property, Vector2 value) => values[property + "_Scale"] = value;
         public void SetTextureOffset(string property, Vector2 value) => values[property + "_Offset"] = value;
@@ -149,8 +146,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") =>
-            tags.TryGetValue(tag, out string v) ? v : defaultValue;
     }
 }
 
