@@ -37,18 +37,7 @@ namespace UnityEngine
             if (obj) EngineLoop.pendingDestroy.Add(obj);
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            if (original is GameObject go) return (T)(Object)Cloner.Clone(go);
-            if (original is Component c)
-            {
-                GameObject copy = Cloner.Clone(c.gameObject);
-                int index = c.gameObject.components.IndexOf(c);
-                return (T)(Object)copy.components[index];
-            }
-            if (original is Material m) return (T)(Object)new Material(m);
-            throw new NotSupportedException("Instantiate of " + original.GetType().Name);
-        }
+        public static GameObject Instantiate(GameObject original) => Cloner.Clone(original);
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             EngineLoop.scene.Where(g => g && !g.isAsset).SelectMany(g => g.components).OfType<T>()
@@ -77,7 +66,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
 

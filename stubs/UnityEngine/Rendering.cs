@@ -132,10 +132,9 @@ namespace UnityEngine
         }
 
         public bool HasProperty(string property) => declared.Contains(property);
-        T Get<T>(string property) => values.TryGetValue(property, out object v) && v is T t ? t : default;
 
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Texture GetTexture(string property) => Get<Texture>(property);
+        public Texture GetTexture(string property) => values.TryGetValue(property, out object v) ? v as Texture : null;
         public void SetTexture(string property, Texture value) => values[property] = value;
         public void SetColor(string property, Color value) => values[property] = value;
         public void SetFloat(string property, float value) => values[property] = value;
