@@ -711,7 +711,7 @@ internal sealed class FingerCurl
 internal sealed class PlayerFingerPose
 {
     private readonly Transform sourceBase, sourceJoint, proximal, middle, tip;
-    private readonly Quaternion middleRest, tipRest, sourceRest, sourceToTarget;
+    private readonly Quaternion middleRest, tipRest, sourceRest;
     private readonly Vector3 localAxis;
 
     private PlayerFingerPose(Transform sourceBase, Transform sourceJoint, Transform proximal,
@@ -733,8 +733,6 @@ internal sealed class PlayerFingerPose
         tipRest = tip.localRotation;
         // The game joint relative to its base at rest; Update divides it out so rest reads as zero.
         sourceRest = Quaternion.Inverse(sourceBase.rotation) * sourceJoint.rotation;
-        // Ties the game finger base's frame to the suit proximal's, fixed from construction.
-        sourceToTarget = Quaternion.Inverse(proximal.rotation) * sourceBase.rotation;
         // FingerCurl's hinge axis; a zero palm normal leaves it zero.
         Vector3 axis = Vector3.Cross(tip.position - middle.position, palmNormal);
         localAxis = proximal.InverseTransformDirection(axis.normalized);
@@ -794,8 +792,10 @@ internal sealed class PlayerFingerPose
 
         Quaternion delta = Quaternion.Inverse(sourceBase.rotation) * sourceJoint.rotation
             * Quaternion.Inverse(sourceRest);
-        // Conjugating by sourceToTarget moves the bend into the suit proximal's frame, where
-        // localAxis is defined.
+        // Conjugating by the game base's frame as seen from the suit proximal, read as the two stand
+        // now, moves the bend into the proximal's frame, where localAxis is defined. A relation
+        // read once would keep the player's facing then and the arm reach since.
+        Quaternion sourceToTarget = Quaternion.Inverse(proximal.rotation) * sourceBase.rotation;
         delta = sourceToTarget * delta * Quaternion.Inverse(sourceToTarget);
         // A zero axis projects nothing, so the angle is 0 and the finger rests.
         float angle = FingerCurl.Hinge(delta, localAxis);

@@ -100,18 +100,22 @@ namespace KaineSuit.Tests
             Assert.Equal(0.3f, s.Player.usernameBillboard.position.y - Model(body, HumanBodyBones.Head).position.y, 3);
         }
 
-        [Fact]
-        public void TheThirdPersonPoseTwistsForearmsCurlsFingersAndStandsOnTheCapsule()
+        [Theory]
+        [InlineData(0f)]
+        [InlineData(90f)]
+        public void TheThirdPersonPoseTwistsForearmsCurlsFingersAndStandsOnTheCapsule(float facing)
         {
             using Scene s = new Scene();
+            // The player turns before the suit goes on, and bends are made about its own axes.
+            Quaternion turn = s.Player.transform.rotation = Quaternion.AngleAxis(facing, Vector3.up);
             KaineBody body = s.Wear();
             Transform elbow = Model(body, HumanBodyBones.RightLowerArm), distal = Model(body, HumanBodyBones.RightIndexDistal);
             Transform proximal = Model(body, HumanBodyBones.RightIndexProximal);
             Transform middle = elbow.Find("sub_10"), end = elbow.Find("sub_11");
             Quaternion middleRest = middle.localRotation, endRest = end.localRotation, distalRest = Quaternion.Inverse(proximal.rotation) * distal.rotation;
             Transform hand = Scene.Bone(s.Player.thisPlayerModel, "hand.R"), joint = Scene.Bone(s.Player.thisPlayerModel, "finger2.R.001");
-            joint.rotation = Quaternion.AngleAxis(40f, Vector3.forward) * joint.rotation;
-            hand.rotation = Quaternion.AngleAxis(60f, Vector3.right) * hand.rotation;
+            joint.rotation = Quaternion.AngleAxis(40f, turn * Vector3.forward) * joint.rotation;
+            hand.rotation = Quaternion.AngleAxis(60f, turn * Vector3.right) * hand.rotation;
             s.Frames(1);
             Assert.Equal(60f, Quaternion.Angle(end.rotation, elbow.rotation * endRest), 0);
             Assert.Equal(30f, Quaternion.Angle(middle.rotation, elbow.rotation * middleRest), 0);
