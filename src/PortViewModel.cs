@@ -635,7 +635,6 @@ internal sealed class FingerCurl
         Quaternion middleWorld = middle.rotation;
         Quaternion middleTarget = proximal.rotation * middleRest;
         Quaternion delta = middleWorld * Quaternion.Inverse(middleTarget);
-        Vector3 axis = proximal.TransformDirection(localAxis);
 
         // localAxis is either unit length or zero. Zero comes from a zero palm normal. In that
         // case the middle moves 60 percent from rest toward its animated rotation, and the tip
@@ -650,6 +649,23 @@ internal sealed class FingerCurl
             return;
         }
 
+        Bend(delta);
+    }
+
+    /// <summary>
+    /// Bends the finger from its rest pose by the hinge part of a world rotation about the finger's
+    /// axis, so FingerCurl and PlayerFingerPose spread a bend the same way.
+    /// </summary>
+    internal void Bend(Quaternion delta)
+    {
+        if (!proximal || !middle || !tip)
+        {
+            return;
+        }
+
+        Quaternion middleTarget = proximal.rotation * middleRest;
+        Vector3 axis = proximal.TransformDirection(localAxis);
+        // A zero axis projects nothing, so the angle is 0 and the finger rests.
         float angle = Hinge(delta, axis);
         middle.localRotation = middleRest;
         tip.localRotation = tipRest;
@@ -705,110 +721,65 @@ internal sealed class FingerCurl
 }
 
 /// <summary>
-/// Copies one game finger's bend onto the suit's finger as a hinge about FingerCurl's axis, so the
-/// suit's fingers follow the player's grip instead of keeping their own pose.
+/// Copies one game finger's bend onto the suit's finger through FingerCurl's hinge, so the suit's
+/// fingers follow the player's grip instead of keeping their own pose.
 /// </summary>
 internal sealed class PlayerFingerPose
 {
-    private readonly Transform sourceBase, sourceJoint, proximal, middle, tip;
-    private readonly Quaternion middleRest, tipRest, sourceRest;
-    private readonly Vector3 localAxis;
+    private readonly Transform sourceBase, sourceJoint;
+    private readonly FingerCurl curl;
+    private readonly Quaternion sourceRest;
 
-    private PlayerFingerPose(Transform sourceBase, Transform sourceJoint, Transform proximal,
-        Transform middle, Transform tip, Vector3 palmNormal)
+    private PlayerFingerPose(Transform sourceBase, Transform sourceJoint, FingerCurl curl)
     {
         this.sourceBase = sourceBase;
         this.sourceJoint = sourceJoint;
-        this.proximal = proximal;
-        this.middle = middle;
-        this.tip = tip;
+        this.curl = curl;
 
-        // With any bone missing the pose stays idle, so nothing needs capturing.
-        if (!sourceBase || !sourceJoint || !proximal || !middle || !tip)
-        {
-            return;
-        }
-
-        middleRest = middle.localRotation;
-        tipRest = tip.localRotation;
         // The game joint relative to its base at rest; Update divides it out so rest reads as zero.
-        sourceRest = Quaternion.Inverse(sourceBase.rotation) * sourceJoint.rotation;
-        // FingerCurl's hinge axis; a zero palm normal leaves it zero.
-        Vector3 axis = Vector3.Cross(tip.position - middle.position, palmNormal);
-        localAxis = proximal.InverseTransformDirection(axis.normalized);
+        if (sourceBase && sourceJoint)
+        {
+            sourceRest = Quaternion.Inverse(sourceBase.rotation) * sourceJoint.rotation;
+        }
     }
 
     /// <summary>
-    /// Poses for the index, middle, ring and little fingers of both hands (left first), each from
-    /// the game's finger2 to finger5 bones, with FingerCurl's palm normal. Missing bones give idle
-    /// poses instead of throwing.
+    /// Poses for FingerCurl's fingers, index to little of the left hand then the right, each from
+    /// the game's finger2 to finger5 bones. Missing bones give idle poses instead of throwing.
     /// </summary>
     internal static PlayerFingerPose[] Create(Animator model, Func<string, Transform> gameBone)
     {
-        List<PlayerFingerPose> poses = new();
-
-        // A missing model has no bones, so its poses stay idle.
-        Transform Bone(string name) => model
-            ? model.GetBoneTransform((HumanBodyBones)Enum.Parse(typeof(HumanBodyBones), name))
-            : null;
-
-        foreach (string side in new[] { "Left", "Right" })
+        // A missing model has no bones, so it gets no poses.
+        if (!model)
         {
-            Transform hand = Bone(side + "Hand");
-            Transform indexMeta = Bone(side + "IndexProximal");
-            Transform littleMeta = Bone(side + "LittleProximal");
-
-            Vector3 normal = hand && indexMeta && littleMeta
-                ? Vector3.Cross(indexMeta.position - hand.position,
-                    littleMeta.position - hand.position).normalized
-                * (side == "Left" ? -1f : 1f)
-                : Vector3.zero;
-
-            string[] names = { "Index", "Middle", "Ring", "Little" };
-
-            for (int i = 0; i < names.Length; i++)
-            {
-                // finger2 is the index and finger5 the little finger; finger1 is the thumb.
-                string game = "finger" + (i + 2) + (side == "Left" ? ".L" : ".R");
-                poses.Add(new(gameBone(game), gameBone(game + ".001"),
-                    Bone(side + names[i] + "Proximal"), Bone(side + names[i] + "Intermediate"),
-                    Bone(side + names[i] + "Distal"), normal));
-            }
+            return Array.Empty<PlayerFingerPose>();
         }
 
-        return poses.ToArray();
+        FingerCurl[] curls = FingerCurl.Create(model);
+        PlayerFingerPose[] poses = new PlayerFingerPose[curls.Length];
+
+        for (int i = 0; i < curls.Length; i++)
+        {
+            // finger2 is the index and finger5 the little finger; finger1 is the thumb.
+            string game = "finger" + (i % 4 + 2) + (i < 4 ? ".L" : ".R");
+            poses[i] = new(gameBone(game), gameBone(game + ".001"), curls[i]);
+        }
+
+        return poses;
     }
 
     /// <summary>
-    /// Bends the suit finger by the game finger's hinge angle from their rest poses, 60 percent on
-    /// the middle bone and the full angle on the tip, as FingerCurl does.
+    /// Bends the suit finger by the game finger's turn from its rest, taken as a world rotation so
+    /// it meets the suit finger's axis as the two stand now, whichever way the player faces.
     /// </summary>
     internal void Update()
     {
-        if (!sourceBase || !sourceJoint || !proximal || !middle || !tip)
+        if (!sourceBase || !sourceJoint)
         {
             return;
         }
 
-        Quaternion delta = Quaternion.Inverse(sourceBase.rotation) * sourceJoint.rotation
-            * Quaternion.Inverse(sourceRest);
-        // Conjugating by the game base's frame as seen from the suit proximal, read as the two stand
-        // now, moves the bend into the proximal's frame, where localAxis is defined. A relation
-        // read once would keep the player's facing then and the arm reach since.
-        Quaternion sourceToTarget = Quaternion.Inverse(proximal.rotation) * sourceBase.rotation;
-        delta = sourceToTarget * delta * Quaternion.Inverse(sourceToTarget);
-        // A zero axis projects nothing, so the angle is 0 and the finger rests.
-        float angle = FingerCurl.Hinge(delta, localAxis);
-
-        // Each frame restarts from the rest pose, so the hinge never accumulates across frames.
-        middle.localRotation = middleRest;
-        tip.localRotation = tipRest;
-        Quaternion tipWorldRest = tip.rotation;
-
-        Vector3 axis = proximal.TransformDirection(localAxis);
-        middle.rotation = Quaternion.AngleAxis(angle * 0.6f, axis) * middle.rotation;
-        // tipWorldRest was read before the middle turned, so the tip's total world turn is angle.
-        tip.rotation = Quaternion.AngleAxis(angle, axis) * tipWorldRest;
+        curl.Bend(sourceJoint.rotation * Quaternion.Inverse(sourceBase.rotation * sourceRest));
     }
 }
 
