@@ -15,6 +15,11 @@ namespace KaineSuit
         private readonly MaskedSuitSelection selection = new MaskedSuitSelection();
         private MaskedPlayerEnemy enemy;
         private float nextCheck;
+        /// <summary>
+        /// Set by a visual whose binding failed. No new visual is added after it, because a new
+        /// one would build the model and fail the same way at every check.
+        /// </summary>
+        internal bool bindFailed;
 
         /// <summary>
         /// The enemy is only assigned when the tracker is created here, so an existing tracker
@@ -70,6 +75,7 @@ namespace KaineSuit
             {
                 if (!visible)
                 {
+                    if (bindFailed) return;
                     visible = enemy.gameObject.AddComponent<KaineMaskedVisual>();
                     Debug.LogWarning("KAINE_MASKED_SELECTED: suit=" + active + " mimic=" + player);
                 }

@@ -295,9 +295,11 @@ namespace KaineSuit
             }
             catch (Exception x)
             {
-                // With failed set, Initialize never retries. OnDestroy undoes whatever was already
+                // With failed set, Initialize never retries, and the tracker keeps the failure so it
+                // adds no new visual after this one is gone. OnDestroy undoes whatever was already
                 // changed, checking each piece for null.
                 failed = true;
+                KaineMaskedTracker.Get(enemy).bindFailed = true;
                 Debug.LogException(x);
                 Destroy(this);
             }

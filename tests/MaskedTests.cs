@@ -167,7 +167,8 @@ namespace KaineSuit.Tests
             foreach (Transform b in enemies[0].rendererLOD0.bones.Where(b => !kept.Contains(b.name)))
                 b.name += "_x";
             Scene.Bone(enemies[1].rendererLOD0, "spine").name = "hips";
-            s.Frames(3);
+            s.Frames(30);
+            // Each enemy fails once; the tracker adds no new visual that would fail again.
             Assert.Equal(2, s.Count("Exception: Masked animated skeleton mapping incomplete"));
             Assert.Null(Model());
             foreach (MaskedPlayerEnemy m in enemies)
