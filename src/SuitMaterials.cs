@@ -15,9 +15,8 @@ namespace KaineSuit
         {
             if (!model || !native)
                 throw new Exception("Kaine material setup needs a model and native game material");
-            // The role key ignores the texture. The first material seen for a role supplies the
-            // texture for every later material with that role.
-            var byRole = new Dictionary<string, Material>();
+            // Keyed by role and texture, so materials share a clone only when both match.
+            var byRole = new Dictionary<(string, Texture), Material>();
             foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true))
             {
                 Material[] materials = renderer.sharedMaterials;
@@ -27,11 +26,15 @@ namespace KaineSuit
                     if (!original) continue;
                     string source = original.name;
                     // _BaseColorMap is read first, then mainTexture. A material with neither
-                    // aborts the whole setup.
+                    // aborts the whole setup, and the clones made so far are destroyed.
                     Texture sourceTexture = original.HasProperty("_BaseColorMap")
                         ? original.GetTexture("_BaseColorMap") : original.mainTexture;
                     if (!sourceTexture) sourceTexture = original.mainTexture;
-                    if (!sourceTexture) throw new Exception("Missing Kaine texture on " + source);
+                    if (!sourceTexture)
+                    {
+                        foreach (Material clone in byRole.Values) UnityEngine.Object.Destroy(clone);
+                        throw new Exception("Missing Kaine texture on " + source);
+                    }
                     string textureName = sourceTexture.name;
                     // Hair, Face or Body comes from the texture name. Face is opaque and the
                     // others use cutout. An "eye" renderer that isn't an "eyelash" adds _Eye, e.g.
@@ -42,7 +45,7 @@ namespace KaineSuit
                     bool cutout = family != "Face";
                     string role = family + (cutout ? "_Cutout" : "_Opaque") + (eye ? "_Eye" : "");
                     Material material;
-                    if (!byRole.TryGetValue(role, out material))
+                    if (!byRole.TryGetValue((role, sourceTexture), out material))
                     {
                         var converted = new Material(native);
                         converted.name = "Kaine_Game_" + role;
@@ -102,7 +105,7 @@ namespace KaineSuit
                         if (cutout) material.EnableKeyword("_ALPHATEST_ON");
                         else material.DisableKeyword("_ALPHATEST_ON");
                         material.EnableKeyword("_DOUBLESIDED_ON");
-                        byRole.Add(role, material);
+                        byRole.Add((role, sourceTexture), material);
                     }
                     materials[i] = material;
                 }

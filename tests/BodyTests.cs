@@ -43,7 +43,7 @@ namespace KaineSuit.Tests
         }
 
         [Fact]
-        public void MaterialsAreNativeClonesByRoleOncePerModel()
+        public void MaterialsAreNativeClonesByRoleAndTextureOncePerModel()
         {
             using Scene s = new Scene();
             KaineBody body = s.Wear();
@@ -61,6 +61,12 @@ namespace KaineSuit.Tests
             s.Frames(3);
             foreach (string model in new[] { "Body", "Shadow", "ViewModel", "DeadBody" })
                 Assert.Equal(1, s.Count("KAINE_MATERIALS_READY: Kaine(Clone)(" + model + ")"));
+
+            // Two body materials keep their own textures.
+            MeshRenderer two = new GameObject("two").AddComponent<MeshRenderer>();
+            two.sharedMaterials = new[] { "Skin", "Cloth" }.Select(t => new Material(t) { mainTexture = new Texture(t) }).ToArray();
+            SuitMaterials.Apply(two.gameObject, GameRig.LitMaterial("native"));
+            Assert.Equal(new[] { "Skin", "Cloth" }, two.sharedMaterials.Select(m => m.GetTexture("_BaseColorMap").name));
         }
 
         [Fact]

@@ -43,6 +43,8 @@ namespace UnityEngine
             Animator animator = nodes[anim.GetProperty("node").GetString()].gameObject.AddComponent<Animator>();
             animator.avatar = new Avatar(root.name + "Avatar", anim.GetProperty("avatar").EnumerateObject().ToDictionary(
                 p => (HumanBodyBones)System.Array.IndexOf(HumanTrait.BoneName, p.Name), p => p.Value.GetString()));
+            // One texture asset per name, shared by the materials that use it.
+            Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
             foreach (JsonElement r in prefab.GetProperty("renderers").EnumerateArray())
             {
                 GameObject holder = new GameObject(r.GetProperty("name").GetString(), true);
@@ -50,7 +52,9 @@ namespace UnityEngine
                 SkinnedMeshRenderer skin = holder.AddComponent<SkinnedMeshRenderer>();
                 skin.bones = r.GetProperty("bones").EnumerateArray().Select(b => nodes[b.GetString()]).ToArray();
                 Material material = new Material(r.GetProperty("material").GetString(), "_MainTex");
-                material.mainTexture = new Texture(r.GetProperty("texture").GetString());
+                string texture = r.GetProperty("texture").GetString();
+                if (!textures.ContainsKey(texture)) textures[texture] = new Texture(texture);
+                material.mainTexture = textures[texture];
                 skin.sharedMaterial = material;
                 Mesh mesh = new Mesh { name = holder.name };
                 mesh.vertices = r.GetProperty("vertices").EnumerateArray().Select(V).ToArray();
