@@ -217,9 +217,9 @@ namespace KaineSuit
                 foreach (SkinnedMeshRenderer skin in skins) bounds.Encapsulate(skin.bounds);
                 if (bounds.extents.y < .001f) throw new Exception("Kaine bounds invalid");
                 // extents.y is half the height, so the model is scaled to a 1.465 half height,
-                // then by 0.8808894. E.g. extents 0.9 gives 1.465 / 0.9 × 0.8808894 ≈ 1.434 times
-                // OriginalScale. The same 0.8808894 is passed as rootScale below.
-                model.transform.localScale = Plugin.OriginalScale * (1.465f / bounds.extents.y) * 0.8808894f;
+                // then by BodyScale. E.g. extents 0.9 gives 1.465 / 0.9 × 0.8808894 ≈ 1.434 times
+                // OriginalScale. The same BodyScale is passed as rootScale below.
+                model.transform.localScale = Plugin.OriginalScale * (1.465f / bounds.extents.y) * Plugin.BodyScale;
                 // The converted materials are clones owned by this component and destroyed in
                 // OnDestroy.
                 converted = SuitMaterials.Apply(model, enemy.rendererLOD0.sharedMaterial);
@@ -229,7 +229,7 @@ namespace KaineSuit
                 MaskedSkinning.Initialize(animator);
                 OffsetBuilder offsets = animator.GetComponent<OffsetBuilder>();
                 if (!offsets) throw new Exception("Kaine OffsetBuilder missing");
-                offsets.rootScale = Vector3.one * 0.8808894f;
+                offsets.rootScale = Vector3.one * Plugin.BodyScale;
                 if (!offsets.itemHolder)
                 {
                     offsets.itemHolder = new GameObject("MaskedItemHolder");
