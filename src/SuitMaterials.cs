@@ -24,7 +24,6 @@ namespace KaineSuit
                 {
                     Material original = materials[i];
                     if (!original) continue;
-                    string source = original.name;
                     // _BaseColorMap is read first, then mainTexture. A material with neither
                     // aborts the whole setup, and the clones made so far are destroyed.
                     Texture sourceTexture = original.HasProperty("_BaseColorMap")
@@ -33,7 +32,7 @@ namespace KaineSuit
                     if (!sourceTexture)
                     {
                         foreach (Material clone in byRole.Values) UnityEngine.Object.Destroy(clone);
-                        throw new Exception("Missing Kaine texture on " + source);
+                        throw new Exception("Missing Kaine texture on " + original.name);
                     }
                     string textureName = sourceTexture.name;
                     // Hair, Face or Body comes from the texture name. Face is opaque and the
@@ -47,9 +46,8 @@ namespace KaineSuit
                     Material material;
                     if (!byRole.TryGetValue((role, sourceTexture), out material))
                     {
-                        var converted = new Material(native);
-                        converted.name = "Kaine_Game_" + role;
-                        material = converted;
+                        material = new Material(native);
+                        material.name = "Kaine_Game_" + role;
                         // Maps inherited from the native material are cleared along with their
                         // keywords, so only the base color texture contributes.
                         foreach (string removed in new[] {
