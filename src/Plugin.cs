@@ -55,11 +55,11 @@ namespace KaineSuit
             Animator source = Prefab.GetComponentInChildren<Animator>();
             if (!source || !source.isHuman || !source.avatar.isValid)
                 throw new Exception("Kaine humanoid avatar invalid");
-            ModelReplacement.AvatarBodyUpdater.OffsetBuilder components =
+            ModelReplacement.AvatarBodyUpdater.OffsetBuilder offsets =
                 source.gameObject.AddComponent<ModelReplacement.AvatarBodyUpdater.OffsetBuilder>();
-            components.rootScale = Vector3.one * BodyScale;
-            components.rootPositionOffset = Vector3.zero;
-            components.GenerateViewModel = true;
+            offsets.rootScale = Vector3.one * BodyScale;
+            offsets.rootPositionOffset = Vector3.zero;
+            offsets.GenerateViewModel = true;
 
             // Each call pairs a Unity humanoid bone name with two rotations. A bone whose name or
             // transform is not found is skipped without error.
