@@ -70,22 +70,22 @@ namespace KaineSuit
             string scanName = Regex.Replace(
                 unlockables[active].unlockableName.ToLowerInvariant(), "[^a-z0-9]", "");
             bool kaine = scanName.Contains("kaine");
-            KaineMaskedVisual visible = enemy.GetComponent<KaineMaskedVisual>();
+            KaineMaskedVisual visual = enemy.GetComponent<KaineMaskedVisual>();
             if (kaine)
             {
-                if (!visible)
+                if (!visual)
                 {
                     if (bindFailed) return;
-                    visible = enemy.gameObject.AddComponent<KaineMaskedVisual>();
+                    visual = enemy.gameObject.AddComponent<KaineMaskedVisual>();
                     Debug.LogWarning("KAINE_MASKED_SELECTED: suit=" + active + " mimic=" + player);
                 }
-                visible.Initialize(enemy);
+                visual.Initialize(enemy);
             }
-            else if (visible)
+            else if (visual)
             {
                 // Disabled first so its LateUpdate stops before the deferred Destroy takes effect.
-                visible.enabled = false;
-                UnityEngine.Object.Destroy(visible);
+                visual.enabled = false;
+                UnityEngine.Object.Destroy(visual);
             }
         }
     }
