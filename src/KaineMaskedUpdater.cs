@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ModelReplacement;
 using ModelReplacement.AvatarBodyUpdater;
 using ModelReplacement.Scripts.Enemies;
@@ -209,8 +210,7 @@ namespace KaineSuit
             internal void Sort()
             {
                 // OrderBy is stable, so links at the same depth keep the order they were added in.
-                links = new List<(Transform Source, Transform Target, Quaternion Offset)>(
-                    System.Linq.Enumerable.OrderBy(links, link => Depth(link.Target)));
+                links = links.OrderBy(link => Depth(link.Target)).ToList();
             }
 
             /// <summary>
